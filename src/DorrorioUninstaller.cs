@@ -170,16 +170,17 @@ internal static class DorrorioUninstaller
         bool dataRemoved = DeleteTreeWithRetries(dataRoot);
         bool installRemoved = DeleteTreeWithRetries(installRoot);
         bool rebootRequired = false;
+        bool scheduled = true;
         // Whatever could not be removed now is queued for deletion at the next Windows start, and
-        // the final message says so.
+        // the final message says so; when it cannot be queued, the error dialog says what is left.
         if (!dataRemoved && Directory.Exists(dataRoot))
         {
-            ScheduleTreeDeletion(dataRoot);
+            scheduled = ScheduleTreeDeletion(dataRoot);
             rebootRequired = true;
         }
         if (!installRemoved && Directory.Exists(installRoot))
         {
-            ScheduleTreeDeletion(installRoot);
+            scheduled = ScheduleTreeDeletion(installRoot) && scheduled;
             rebootRequired = true;
         }
 
@@ -189,6 +190,12 @@ internal static class DorrorioUninstaller
             null,
             MoveFileDelayUntilReboot
         );
+        if (!scheduled)
+        {
+            throw new InvalidOperationException(
+                "Die letzten gesperrten Dateien konnten nicht entfernt werden."
+            );
+        }
 
         if (!quiet)
         {
@@ -372,13 +379,18 @@ internal static class DorrorioUninstaller
         return !Directory.Exists(path);
     }
 
-    private static void ScheduleTreeDeletion(string root)
+    /// <summary>
+    /// Returns false when any path could not be queued, e.g. because queuing for the next reboot
+    /// needs administrator rights.
+    /// </summary>
+    private static bool ScheduleTreeDeletion(string root)
     {
+        bool scheduled = true;
         try
         {
             foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
             {
-                MoveFileEx(file, null, MoveFileDelayUntilReboot);
+                scheduled = MoveFileEx(file, null, MoveFileDelayUntilReboot) && scheduled;
             }
             // Longest paths first puts every subdirectory ahead of its parent, so at reboot the
             // children go before the folders that contain them.
@@ -386,13 +398,13 @@ internal static class DorrorioUninstaller
                 .GetDirectories(root, "*", SearchOption.AllDirectories)
                 .OrderByDescending(value => value.Length))
             {
-                MoveFileEx(directory, null, MoveFileDelayUntilReboot);
+                scheduled = MoveFileEx(directory, null, MoveFileDelayUntilReboot) && scheduled;
             }
-            MoveFileEx(root, null, MoveFileDelayUntilReboot);
+            return MoveFileEx(root, null, MoveFileDelayUntilReboot) && scheduled;
         }
         catch
         {
-            // The caller still reports that a reboot is required.
+            return false;
         }
     }
 

@@ -2,10 +2,13 @@
  * Stand-in for the one Windows API call the uninstaller makes, kernel32's MoveFileExW, for running
  * it under Mono on Linux. Mono maps kernel32.dll to the process's own symbols, so this library is
  * loaded with LD_PRELOAD. There is no restart to carry out a delayed delete: the call reports the
- * path on standard error as queued for deletion at the next restart and succeeds.
+ * path on standard error as queued for deletion at the next restart and succeeds. Windows queues
+ * only for administrators: with MOVEFILEEX_ACCESS_DENIED set, every call fails as it does there
+ * for a user without those rights.
  */
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 
 #define MOVEFILE_DELAY_UNTIL_REBOOT 4
 
@@ -37,7 +40,8 @@ static void put_utf8(const uint16_t *text)
 
 int MoveFileExW(const uint16_t *existing_file_name, const uint16_t *new_file_name, uint32_t flags)
 {
-    if (existing_file_name == NULL || new_file_name != NULL || !(flags & MOVEFILE_DELAY_UNTIL_REBOOT)) {
+    if (existing_file_name == NULL || new_file_name != NULL || !(flags & MOVEFILE_DELAY_UNTIL_REBOOT)
+        || getenv("MOVEFILEEX_ACCESS_DENIED") != NULL) {
         return 0;
     }
     fputs("MoveFileEx: queued for deletion at the next restart: ", stderr);

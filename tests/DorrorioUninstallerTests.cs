@@ -109,9 +109,19 @@ public sealed class DorrorioUninstallerTests : IDisposable
             Assert.False(Directory.Exists(dataRoot));
             Assert.Contains("restart: " + locked + "\n", queued);
             Assert.Contains("restart: " + installRoot + "\n", queued);
+
+            // Without administrator rights nothing can be queued, so the worker ends in the error
+            // dialog, which fails without a display.
+            Environment.SetEnvironmentVariable("MOVEFILEEX_ACCESS_DENIED", "1");
+            Run(
+                Quote(Uninstaller) + " --remove " + Quote(installRoot) + " " + Quote(dataRoot) + " "
+                    + int.MaxValue + " --quiet",
+                1
+            );
         }
         finally
         {
+            Environment.SetEnvironmentVariable("MOVEFILEEX_ACCESS_DENIED", null);
             Chattr("-i", locked);
         }
     }
