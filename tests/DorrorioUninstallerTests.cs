@@ -98,13 +98,11 @@ public sealed class DorrorioUninstallerTests : IDisposable
         string locked = Path.Combine(installRoot, "locked.dll");
         File.WriteAllText(locked, "locked");
         Chattr("+i", locked);
+        string worker = Quote(Uninstaller) + " --remove " + Quote(installRoot) + " " + Quote(dataRoot) + " "
+            + int.MaxValue + " --quiet";
         try
         {
-            string queued = Run(
-                Quote(Uninstaller) + " --remove " + Quote(installRoot) + " " + Quote(dataRoot) + " "
-                    + int.MaxValue + " --quiet",
-                0
-            );
+            string queued = Run(worker, 0);
 
             Assert.False(Directory.Exists(dataRoot));
             Assert.Contains("restart: " + locked + "\n", queued);
@@ -113,11 +111,7 @@ public sealed class DorrorioUninstallerTests : IDisposable
             // Without administrator rights nothing can be queued, so the worker ends in the error
             // dialog, which fails without a display.
             Environment.SetEnvironmentVariable("MOVEFILEEX_ACCESS_DENIED", "1");
-            Run(
-                Quote(Uninstaller) + " --remove " + Quote(installRoot) + " " + Quote(dataRoot) + " "
-                    + int.MaxValue + " --quiet",
-                1
-            );
+            Run(worker, 1);
         }
         finally
         {
