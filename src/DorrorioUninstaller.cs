@@ -172,7 +172,7 @@ internal static class DorrorioUninstaller
         bool rebootRequired = false;
         bool scheduled = true;
         // Whatever could not be removed now is queued for deletion at the next Windows start, and
-        // the final message says so; when it cannot be queued, the error dialog says what is left.
+        // the final message says so; when it cannot be queued, the run ends in the error dialog.
         if (!dataRemoved && Directory.Exists(dataRoot))
         {
             scheduled = ScheduleTreeDeletion(dataRoot);
